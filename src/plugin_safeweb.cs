@@ -311,7 +311,7 @@ namespace plugins
                         writer.WriteLine(Numero[2].InnerText);
                         writer.WriteLine(Serie[0].InnerText);
                         writer.WriteLine(Tipo[0].InnerText);
-                        writer.WriteLine(DataEmissao[0].InnerText);
+                        writer.WriteLine(DataEmissao[1].InnerText);
                         writer.WriteLine(dataHoje.ToString("yyyy-MM-ddTHH:mm:ss"));
                         writer.WriteLine(NumeroLote[0].InnerText);
                         writer.WriteLine(Codigo[0].InnerText);
@@ -326,7 +326,7 @@ namespace plugins
                         writer.WriteLine(Numero[2].InnerText);
                         writer.WriteLine(Serie[0].InnerText);
                         writer.WriteLine(Tipo[0].InnerText);
-                        writer.WriteLine(DataEmissao[0].InnerText);
+                        writer.WriteLine(DataEmissao[1].InnerText);
                         writer.WriteLine(dataHoje.ToString("yyyy-MM-ddTHH:mm:ss"));
                         writer.WriteLine(NumeroLote[0].InnerText);
                         writer.WriteLine(Codigo[0].InnerText);
@@ -630,6 +630,7 @@ namespace plugins
                 nfsetipos.tcInfRps origInfRps1 = orig1.Rps;
 
 
+                dest1.Id = orig1.Id;
                 dest1.Competencia = orig1.Competencia;
 
                 dest1.Servico = new tcDadosServico();
