@@ -112,6 +112,7 @@ namespace plugins
             // certificate, Add receives null.
             if (url.StartsWith("https"))
             {
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
                 ws.ClientCertificates.Add(certificado);
             }
 
@@ -210,6 +211,7 @@ namespace plugins
 
             if (url.StartsWith("https"))
             {
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
                 ws.ClientCertificates.Add(certificado);
             }
 
@@ -520,6 +522,7 @@ namespace plugins
             ws.Url = url;
             if (url.StartsWith("https"))
             {
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
                 ws.ClientCertificates.Add(certificado);
             }
 
@@ -566,8 +569,7 @@ namespace plugins
             resFull = new byte[s.Length];
             s.Read(resFull, 0, (int)s.Length);
             resposta = System.Text.Encoding.UTF8.GetString(resFull);
-            // Logs the raw reply, not the converted resposta.
-            Log.WriteLine("RESPOSTA convertida\r\n" + dadosRet);
+            Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
 
         }
 
@@ -703,6 +705,7 @@ namespace plugins
                 
                 destTcDadosServico.IssRetido = origTcDadosServico.IssRetido;
 
+                destTcDadosServico.ResponsavelRetencaoSpecified = origTcDadosServico.ResponsavelRetencaoSpecified;
                 destTcDadosServico.ResponsavelRetencao = origTcDadosServico.ResponsavelRetencao;
 
                 destTcDadosServico.ItemListaServico = origTcDadosServico.ItemListaServico;
@@ -1203,10 +1206,8 @@ namespace plugins
 
                 }
                 dest3.IssRetido = orig3.IssRetido;
-                // These two lines assign dest3 to itself, so the retention responsible is left at
-                // its default rather than taken from orig3.
-                dest3.ResponsavelRetencaoSpecified = dest3.ResponsavelRetencaoSpecified;
-                dest3.ResponsavelRetencao = dest3.ResponsavelRetencao;
+                dest3.ResponsavelRetencaoSpecified = orig3.ResponsavelRetencaoSpecified;
+                dest3.ResponsavelRetencao = orig3.ResponsavelRetencao;
                 dest3.ItemListaServico = orig3.ItemListaServico;
                 dest3.CodigoCnaeSpecified = orig3.CodigoCnaeSpecified;
                 dest3.CodigoCnae = orig3.CodigoCnae;
