@@ -144,7 +144,8 @@ namespace nfse_safeweb
 
     public class tcLoteRpsListaRps
     {
-        public tcDeclaracaoPrestacaoServico Rps;
+        [XmlElement("Rps")]
+        public tcDeclaracaoPrestacaoServico[] Rps;
     }
 
     public class tcDeclaracaoPrestacaoServico

@@ -261,6 +261,7 @@ namespace plugins
             // Runs after resposta has already been set, so a failure while caching only shows up
             // in the log and never changes what the caller receives.
             XmlDocument doc = new XmlDocument();
+            StreamWriter writer = null;
 
             try
             {
@@ -306,7 +307,7 @@ namespace plugins
 
                         DateTime dataHoje = DateTime.Now;
 
-                        StreamWriter writer = new StreamWriter(CaminhoLote(id));
+                        writer = new StreamWriter(CaminhoLote(id));
                         // Line order in the cache file is fixed: RPS number, series, type, RPS
                         // emission date, write timestamp, NFS-e number, verification code. Both
                         // readers below read the lines back in exactly this order.
@@ -338,6 +339,7 @@ namespace plugins
             }
             catch (Exception e)
             {
+                if (writer != null) writer.Close();
                 Log.WriteLine("NOTA COM ERROS!");
                 Log.WriteLine("FALHA NA GRAVAÇÃO DO ARQUIVO PARA CONSULTA!" + e);
             }
@@ -587,10 +589,8 @@ namespace plugins
 
         #region EnviarLoteRps
         /// <summary>
-        /// Maps the system's batch into the service's schema. The target ListaRps holds a single
-        /// Rps, so every pass of the loop replaces InfDeclaracaoPrestacaoServico, and only the last
-        /// of QuantidadeRps entries is sent. When QuantidadeRps is 0, the Rps is left with no
-        /// declaration.
+        /// Maps the system's batch into the service's schema, one Rps of ListaRps for each of the
+        /// QuantidadeRps entries. When QuantidadeRps is 0, ListaRps is left with no Rps.
         /// </summary>
         public EnviarLoteRpsEnvio ConverteEnviarLoteRpsEnvio(
             nfsetipos.BeltaroEnviarLoteRpsEnvio orig)
@@ -616,13 +616,14 @@ namespace plugins
 
             dest.LoteRps.ListaRps = new tcLoteRpsListaRps();
 
-            dest.LoteRps.ListaRps.Rps = new tcDeclaracaoPrestacaoServico();
+            dest.LoteRps.ListaRps.Rps = new tcDeclaracaoPrestacaoServico[dest.LoteRps.QuantidadeRps];
             int rps = 0;
             while (rps < dest.LoteRps.QuantidadeRps)
             {
-                dest.LoteRps.ListaRps.Rps.InfDeclaracaoPrestacaoServico = new tcInfDeclaracaoPrestacaoServico();
+                dest.LoteRps.ListaRps.Rps[rps] = new tcDeclaracaoPrestacaoServico();
+                dest.LoteRps.ListaRps.Rps[rps].InfDeclaracaoPrestacaoServico = new tcInfDeclaracaoPrestacaoServico();
 
-                tcInfDeclaracaoPrestacaoServico dest1 = dest.LoteRps.ListaRps.Rps.InfDeclaracaoPrestacaoServico;
+                tcInfDeclaracaoPrestacaoServico dest1 = dest.LoteRps.ListaRps.Rps[rps].InfDeclaracaoPrestacaoServico;
 
                 nfsetipos.tcInfDeclaracaoPrestacaoServico orig1 = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[rps].InfDeclaracaoPrestacaoServico;
 
@@ -885,22 +886,25 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
 
-                // Only the first CompNfse of the reply is converted; any others are dropped.
-                nfsetipos.tcCompNfse[] CompNfse = new nfsetipos.tcCompNfse[1];
-                CompNfse[0] = new nfsetipos.tcCompNfse();
+                // Each CompNfse of the reply is converted.
+                nfsetipos.tcCompNfse[] CompNfse = new nfsetipos.tcCompNfse[((ConsultarLoteRpsRespostaListaNfse)orig.Item).CompNfse.Length];
+                for (int i = 0; i < CompNfse.Length; i++)
+                {
+                    CompNfse[i] = new nfsetipos.tcCompNfse();
 
-                ConsultarLoteRpsRespostaListaNfse ListaNfseOrig;
-                ListaNfseOrig = (ConsultarLoteRpsRespostaListaNfse)orig.Item;
+                    ConsultarLoteRpsRespostaListaNfse ListaNfseOrig;
+                    ListaNfseOrig = (ConsultarLoteRpsRespostaListaNfse)orig.Item;
 
-                CompNfse[0].Nfse = new nfsetipos.tcNfse();
-                CompNfse[0].Nfse.versao = "2.00";
+                    CompNfse[i].Nfse = new nfsetipos.tcNfse();
+                    CompNfse[i].Nfse.versao = "2.00";
 
-                CompNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    CompNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
-                tcInfNfse nfseOrig = ListaNfseOrig.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse nfseDest = CompNfse[0].Nfse.InfNfse;
+                    tcInfNfse nfseOrig = ListaNfseOrig.CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse nfseDest = CompNfse[i].Nfse.InfNfse;
 
-                ConverteNfse(nfseOrig, nfseDest);
+                    ConverteNfse(nfseOrig, nfseDest);
+                }
 
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = CompNfse;
             }

@@ -121,6 +121,16 @@ namespace tests
             Assert.Equal("1", Valor(resposta, "ResponsavelRetencao"));
             Assert.True(File.Exists("lotes/11222333000181.1.A"));
             Assert.True(File.Exists("lotes/11222333000181." + Valor(resposta, "Numero")));
+
+            // um lote com dois RPS: os dois são enviados e as duas NFS-e voltam
+            BeltaroEnviarLoteRpsEnvio lote = Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
+            tcDeclaracaoPrestacaoServico segundo = Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml").EnviarLoteRpsEnvio.LoteRps.ListaRps[0];
+            segundo.InfDeclaracaoPrestacaoServico.Id = "declaracao2";
+            segundo.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = "2";
+            lote.EnviarLoteRpsEnvio.LoteRps.ListaRps = new[] { lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0], segundo };
+            lote.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = 2;
+            resposta = ConsultaLote(Valor(Envia(lote), "Protocolo"));
+            Assert.Equal(2, Regex.Matches(resposta, "<CompNfse>").Count);
         }
 
         [Fact]
@@ -203,7 +213,7 @@ namespace tests
             for (int exigibilidade = 1; exigibilidade <= 7; exigibilidade++)
             {
                 envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = exigibilidade;
-                nfse_safeweb.tcDadosServico servico = new plugins.plugin_safeweb().ConverteEnviarLoteRpsEnvio(envio).LoteRps.ListaRps.Rps.InfDeclaracaoPrestacaoServico.Servico;
+                nfse_safeweb.tcDadosServico servico = new plugins.plugin_safeweb().ConverteEnviarLoteRpsEnvio(envio).LoteRps.ListaRps.Rps[0].InfDeclaracaoPrestacaoServico.Servico;
                 Assert.Equal(exigibilidade == 1 || exigibilidade == 6 || exigibilidade == 7, servico.MunicipioIncidenciaSpecified);
                 Assert.Equal(exigibilidade == 4 ? "1058" : null, servico.CodigoPais);
             }
