@@ -886,14 +886,14 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
 
+                ConsultarLoteRpsRespostaListaNfse ListaNfseOrig;
+                ListaNfseOrig = (ConsultarLoteRpsRespostaListaNfse)orig.Item;
+
                 // Each CompNfse of the reply is converted.
-                nfsetipos.tcCompNfse[] CompNfse = new nfsetipos.tcCompNfse[((ConsultarLoteRpsRespostaListaNfse)orig.Item).CompNfse.Length];
+                nfsetipos.tcCompNfse[] CompNfse = new nfsetipos.tcCompNfse[ListaNfseOrig.CompNfse.Length];
                 for (int i = 0; i < CompNfse.Length; i++)
                 {
                     CompNfse[i] = new nfsetipos.tcCompNfse();
-
-                    ConsultarLoteRpsRespostaListaNfse ListaNfseOrig;
-                    ListaNfseOrig = (ConsultarLoteRpsRespostaListaNfse)orig.Item;
 
                     CompNfse[i].Nfse = new nfsetipos.tcNfse();
                     CompNfse[i].Nfse.versao = "2.00";
