@@ -291,19 +291,19 @@ namespace plugins
                         if (!Directory.Exists("lotes"))
                             Directory.CreateDirectory("lotes");
 
-                        string cnpj2;
-                        string cnpj3;
+                        string cnpj;
+                        string numeroRps;
 
-                        cnpj2 = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
+                        cnpj = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
                         // The third "Numero" element in document order is taken as the RPS number.
                         // Index 0 is used further down as the batch/NFS-e number. This relies on
                         // the order the service writes its elements, so a response with fewer than
                         // three "Numero" elements throws here and the catch below logs it.
-                        cnpj3 = Numero[2].InnerText;
+                        numeroRps = Numero[2].InnerText;
                         // First cache key is "cpfcnpj.rpsnumero.serie", which
                         // BeltaroConsultarNfseRps rebuilds from its request to find this file.
                         // With CNPJ 123, RPS 45 and series A, the file is lotes/123.45.A.
-                        string id = cnpj2 + "." + cnpj3 + "." + Serie[0].InnerText;
+                        string id = cnpj + "." + numeroRps + "." + Serie[0].InnerText;
 
                         DateTime dataHoje = DateTime.Now;
 
