@@ -277,10 +277,10 @@ namespace plugins
                     {
                         Log.WriteLine("Nota efetivada");
 
-                        // NumeroLote and Numero run the same query; the two names only mark which
+                        // NumeroNfse and Numero run the same query; the two names only mark which
                         // index is read from each list, [0] for the invoice number and [2] for the
                         // RPS number.
-                        XmlNodeList NumeroLote = doc.GetElementsByTagName("Numero", "*");
+                        XmlNodeList NumeroNfse = doc.GetElementsByTagName("Numero", "*");
                         XmlNodeList Numero = doc.GetElementsByTagName("Numero", "*");
                         XmlNodeList Serie = doc.GetElementsByTagName("Serie", "*");
                         XmlNodeList Tipo = doc.GetElementsByTagName("Tipo", "*");
@@ -296,7 +296,7 @@ namespace plugins
 
                         cnpj = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
                         // The third "Numero" element in document order is taken as the RPS number.
-                        // Index 0 is used further down as the batch/NFS-e number. This relies on
+                        // Index 0 is used further down as the NFS-e number. This relies on
                         // the order the service writes its elements, so a response with fewer than
                         // three "Numero" elements throws here and the catch below logs it.
                         numeroRps = Numero[2].InnerText;
@@ -316,14 +316,14 @@ namespace plugins
                         writer.WriteLine(Tipo[0].InnerText);
                         writer.WriteLine(DataEmissao[1].InnerText);
                         writer.WriteLine(dataHoje.ToString("yyyy-MM-ddTHH:mm:ss"));
-                        writer.WriteLine(NumeroLote[0].InnerText);
+                        writer.WriteLine(NumeroNfse[0].InnerText);
                         writer.WriteLine(Codigo[0].InnerText);
                         writer.Close();
 
                         // Second cache key is "cpfcnpj.nfsenumero", which BeltaroConsultarNfse
                         // rebuilds from NumeroNfseInicial. Both files get identical content, so
                         // either lookup returns the same data.
-                        id = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + NumeroLote[0].InnerText;
+                        id = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + NumeroNfse[0].InnerText;
 
                         writer = new StreamWriter(CaminhoLote(id));
                         writer.WriteLine(Numero[2].InnerText);
@@ -331,7 +331,7 @@ namespace plugins
                         writer.WriteLine(Tipo[0].InnerText);
                         writer.WriteLine(DataEmissao[1].InnerText);
                         writer.WriteLine(dataHoje.ToString("yyyy-MM-ddTHH:mm:ss"));
-                        writer.WriteLine(NumeroLote[0].InnerText);
+                        writer.WriteLine(NumeroNfse[0].InnerText);
                         writer.WriteLine(Codigo[0].InnerText);
                         writer.Close();
                     }
@@ -368,7 +368,7 @@ namespace plugins
                 string Tipo = reader.ReadLine();
                 string DataEmissao = reader.ReadLine();
                 string dataHoje = reader.ReadLine();
-                string NumeroLote = reader.ReadLine();
+                string NumeroNfse = reader.ReadLine();
                 string Codigo = reader.ReadLine();
                 reader.Close();
 
@@ -379,7 +379,7 @@ namespace plugins
                 "<CompNfse>" +
                 "<Nfse>" +
                     "<InfNfse>" +
-                        "<Numero>"+ NumeroLote +"</Numero>" +
+                        "<Numero>"+ NumeroNfse +"</Numero>" +
                         "<CodigoVerificacao>"+Codigo+"</CodigoVerificacao>" +
                         "<DataEmissao>"+ dataHoje + "</DataEmissao>" +
                         "<DeclaracaoPrestacaoServico>" +
@@ -437,7 +437,7 @@ namespace plugins
                 string Tipo = reader.ReadLine();
                 string DataEmissao = reader.ReadLine();
                 string dataHoje = reader.ReadLine();
-                string NumeroLote = reader.ReadLine();
+                string NumeroNfse = reader.ReadLine();
                 string Codigo = reader.ReadLine();
                 reader.Close();
 
@@ -446,7 +446,7 @@ namespace plugins
                 "<CompNfse>" +
                 "<Nfse>" +
                 "<InfNfse>" +
-                "<Numero>" + NumeroLote + "</Numero>" +
+                "<Numero>" + NumeroNfse + "</Numero>" +
                 "<CodigoVerificacao>" + Codigo + "</CodigoVerificacao>" +
                 "<DataEmissao>" + dataHoje + "</DataEmissao>" +
                 "<DeclaracaoPrestacaoServico>" +
